@@ -17,7 +17,6 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
-using FileTransfersControl;
 using Solredex.CC.AppStaticHelper;
 using Solredex.CC.ChatHelper;
 using Solredex.CC.ChatModel;

@@ -11,6 +11,7 @@ using Solredex.CC.DigitalHelper;
 using Solredex.CC.MainModel;
 using Solredex.CC.Protocol;
 using Solredex.CC.Protocols;
+using Version = Solredex.CC.Protocols.Version;
 
 namespace Solredex.CC.ChatWindow
 {
