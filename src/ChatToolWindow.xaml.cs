@@ -1295,6 +1295,7 @@ namespace Solredex.CC.ChatWindow
             else if (e.Key == Key.Return)
             {
                 bnt_Send_Click(null, null);
+                e.Handled = true;
             }
         }
         #endregion
