@@ -1,6 +1,5 @@
 // Stand-in written for this project: replaces the outside Software.Net library's UDP service
 // (no registry serves it). A UdpClient bound to the given address and port, received on a background thread.
-using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -12,8 +11,7 @@ namespace Software.Net
     /// </summary>
     public enum NetworkState
     {
-        Start,
-        Stop
+        Start
     }
 }
 
@@ -77,11 +75,6 @@ namespace Software.Net.Sockets
                 catch (SocketException)
                 {
                     continue;
-                }
-                catch (ObjectDisposedException)
-                {
-                    NetworkEventHendler?.Invoke(Software.Net.NetworkState.Stop);
-                    return;
                 }
                 ReceiveEventHendler?.Invoke(message, from);
             }
