@@ -60,78 +60,82 @@ namespace Solredex.CC.ChatWindow
                 Thread.Sleep(3);
                 try
                 {
-                    Monitor.Enter(RequesSendList);
-
-
-
-                    for (int i = 0; i < RequesSendList.Length; i++)
+                    lock (RequesSendList)
                     {
-                        if (RequesSendList[i] != null)
+
+
+
+                        for (int i = 0; i < RequesSendList.Length; i++)
                         {
+                            if (RequesSendList[i] != null)
+                            {
 
-                            if (RequesSendList[i].SendCount == 0)
-                            {
-                                SendTransfer.SendiMRequestInfo((byte)66, m_FileTransferModel.RemotePoint, RequesSendList[i].Transfer, TransferUdp);
-                                RequesSendList[i].SendCount++;
-                            }
-                            else
-                            {
-                                TimeSpan timeSpan = new TimeSpan();
-                                timeSpan = DateTime.Now - RequesSendList[i].SendDateTime;
-                                if (timeSpan.Seconds > 5)
+                                if (RequesSendList[i].SendCount == 0)
                                 {
-
                                     SendTransfer.SendiMRequestInfo((byte)66, m_FileTransferModel.RemotePoint, RequesSendList[i].Transfer, TransferUdp);
-                                    RequesSendList[i].SendDateTime = DateTime.Now;
+                                    RequesSendList[i].SendCount++;
+                                }
+                                else
+                                {
+                                    TimeSpan timeSpan = new TimeSpan();
+                                    timeSpan = DateTime.Now - RequesSendList[i].SendDateTime;
+                                    if (timeSpan.Seconds > 5)
+                                    {
+
+                                        SendTransfer.SendiMRequestInfo((byte)66, m_FileTransferModel.RemotePoint, RequesSendList[i].Transfer, TransferUdp);
+                                        RequesSendList[i].SendDateTime = DateTime.Now;
+                                    }
                                 }
                             }
-                        }
                         
-                    }
-                    Monitor.Exit(RequesSendList);
-
-                    Monitor.Enter(RequesSendList);
-                    //添加请求
-                    for (int i = 0; i < RequesSendList.Length; i++)
-                    {
-                        if (RequesSendList[i] == null)
-                        {
-                            Monitor.Enter(RequestResList);
-                            foreach (ResInfo item in RequestResList)
-                            {
-                                if (!item.isc)
-                                {
-                                    TransferModel transferModel = new TransferModel
-                                                                      {
-                                                                          Id = m_FileTransferModel.ID,
-                                                                          FileNumber = item.count,
-                                                                          FileByte = null
-                                                                      };
-                                    RequesSendList[i] = new TransferInfo { SendDateTime = DateTime.Now, Transfer = transferModel };
-
-                                    //将序号转换 加入请求
-                                    RequestResList.Remove(item);
-                                    Monitor.Enter(ConfirmResList);
-                                    ConfirmResList.Add(item);
-                                    Monitor.Exit(ConfirmResList);
-                                    break;
-
-                                }
-                                else if (RequesSendList[i] != null)
-                                {
-                                    break;
-                                }
-
-                            }
-                            Monitor.Exit(RequestResList);
-
                         }
                     }
 
+                    lock (RequesSendList)
+                    {
+                        //添加请求
+                        for (int i = 0; i < RequesSendList.Length; i++)
+                        {
+                            if (RequesSendList[i] == null)
+                            {
+                                lock (RequestResList)
+                                {
+                                    foreach (ResInfo item in RequestResList)
+                                    {
+                                        if (!item.isc)
+                                        {
+                                            TransferModel transferModel = new TransferModel
+                                                                              {
+                                                                                  Id = m_FileTransferModel.ID,
+                                                                                  FileNumber = item.count,
+                                                                                  FileByte = null
+                                                                              };
+                                            RequesSendList[i] = new TransferInfo { SendDateTime = DateTime.Now, Transfer = transferModel };
+
+                                            //将序号转换 加入请求
+                                            RequestResList.Remove(item);
+                                            lock (ConfirmResList)
+                                            {
+                                                ConfirmResList.Add(item);
+                                            }
+                                            break;
+
+                                        }
+                                        else if (RequesSendList[i] != null)
+                                        {
+                                            break;
+                                        }
+
+                                    }
+                                }
+
+                            }
+                        }
 
 
 
-                    Monitor.Exit(RequesSendList);
+
+                    }
                 }
                 catch (Exception)
                 {

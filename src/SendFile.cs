@@ -123,35 +123,38 @@ namespace Solredex.CC.ChatWindow
                 Thread.Sleep(3);
                 try
                 {
-                    Monitor.Enter(SendList);
-                    for (int i = 0; i < 30; i++)
+                    lock (SendList)
                     {
-                        if (SendList[i] != null)
+                        for (int i = 0; i < 30; i++)
                         {
-                            SendTransfer.SendiMRequestInfo((byte)FileOpType.send, m_FileTransferModel.RemotePoint, SendList[i].Transfer, TransferUdp);
-                            SendList[i] = null;
-                        }
-                    }
-                    Monitor.Exit(SendList);
-                    Monitor.Enter(SendList);
-                    for (int i = 0; i < 30; i++)
-                    {
-                        if (SendList[i] == null)
-                        {
-                            Monitor.Enter(TransList);
-                            foreach (TransferModel item in TransList)
+                            if (SendList[i] != null)
                             {
-                                SendList[i] = new TransferInfo()
-                                {
-                                    Transfer = item
-                                };
-                                TransList.Remove(item);
-                                break;
+                                SendTransfer.SendiMRequestInfo((byte)FileOpType.send, m_FileTransferModel.RemotePoint, SendList[i].Transfer, TransferUdp);
+                                SendList[i] = null;
                             }
-                            Monitor.Exit(TransList);
                         }
                     }
-                    Monitor.Exit(SendList);
+                    lock (SendList)
+                    {
+                        for (int i = 0; i < 30; i++)
+                        {
+                            if (SendList[i] == null)
+                            {
+                                lock (TransList)
+                                {
+                                    foreach (TransferModel item in TransList)
+                                    {
+                                        SendList[i] = new TransferInfo()
+                                        {
+                                            Transfer = item
+                                        };
+                                        TransList.Remove(item);
+                                        break;
+                                    }
+                                }
+                            }
+                        }
+                    }
                 }
                 catch (Exception) { }
             }
