@@ -341,9 +341,7 @@ namespace Solredex.CC.ChatWindow
                 {
                     transferSum = 1;
                 }
-
-
-                if (fileStream.Length % file_SubcontractSize != 0 && (fileStream.Length % file_SubcontractSize <= file_SubcontractSize))
+                else if (fileStream.Length % file_SubcontractSize != 0 && (fileStream.Length % file_SubcontractSize <= file_SubcontractSize))
                 {
                     transferSum++;
                 }
@@ -411,7 +409,7 @@ namespace Solredex.CC.ChatWindow
         /// <returns></returns>
         private byte[] GetTransferModel(FileStream fs, long numb)
         {
-            byte[] data = new byte[file_SubcontractSize];
+            byte[] data = null;
 
             try
             {
@@ -423,8 +421,8 @@ namespace Solredex.CC.ChatWindow
 
                 fs.Read(heByte, 0, heByte.Length);
 
-
-                Buffer.BlockCopy(heByte, 0, data, 0, DigitalConvert.ToInt(fs.Length - fsLen < file_SubcontractSize ? fs.Length - fsLen : file_SubcontractSize, 0));
+                data = new byte[DigitalConvert.ToInt(fs.Length - fsLen < file_SubcontractSize ? fs.Length - fsLen : file_SubcontractSize, 0)];
+                Buffer.BlockCopy(heByte, 0, data, 0, data.Length);
             }
             catch (Exception)
             {
