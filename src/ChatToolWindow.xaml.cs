@@ -468,7 +468,10 @@ namespace Solredex.CC.ChatWindow
 
         private void datepick_SelectedDateChanged(object sender, SelectionChangedEventArgs e)
         {
-            System.Windows.MessageBox.Show(datepick.SelectedDate.Value.ToString());
+            if (datepick.SelectedDate.HasValue)
+            {
+                System.Windows.MessageBox.Show(datepick.SelectedDate.Value.ToString());
+            }
         }
         /// <summary>
         /// 取消发送文件
@@ -727,8 +730,8 @@ namespace Solredex.CC.ChatWindow
             else
             {
                 ShadowCounter = 0;
-                timer_Action.Stop();
-                timer_Action.Dispose();
+                ((System.Timers.Timer)sender).Stop();
+                ((System.Timers.Timer)sender).Dispose();
             }
         }
 
