@@ -270,11 +270,11 @@ namespace Solredex.CC.ChatWindow
         {
             #region 绑定事件
             CSharpWin.FileTransfersItem fti = sender as CSharpWin.FileTransfersItem;
-            CSharpWin.RequestSendFileEventArgs rsf = (((System.Windows.Forms.Control)fti).Tag as CSharpWin.RequestSendFileEventArgs);
+            CSharpWin.RequestSendFileEventArgs rsf = (fti.Tag as CSharpWin.RequestSendFileEventArgs);
             rsf.Path = Environment.CurrentDirectory;
             InserChatMessage(string.Format("{0} {1}", "同意接收文件", rsf.TraFransfersFileStart.FileName));
             // 为Tag添加信息，已备之后的使用
-            ((System.Windows.Forms.Control)fti).Tag = new ControlTag(rsf.TraFransfersFileStart.MD5, rsf.TraFransfersFileStart.FileName, rsf.RemoteIP);
+            fti.Tag = new ControlTag(rsf.TraFransfersFileStart.MD5, rsf.TraFransfersFileStart.FileName, rsf.RemoteIP);
             fti.Style = CSharpWin.FileTransfersItemStyle.FileReceiveStyle;
             fti.Start();
             udpReceiveFile.AcceptReceive(rsf);
@@ -888,7 +888,7 @@ namespace Solredex.CC.ChatWindow
                 }
                 lock (AppStaticData.CurrentUserInfo)
                 {
-                    SendTransfer.SendiMRequestInfo((byte)56, model, string.Format("{0}给您发送了抖动窗口", AppStaticData.CurrentUserInfo.RealName), AppStaticData.NetWorkServer);
+                    SendTransfer.SendiMRequestInfo(56, model, string.Format("{0}给您发送了抖动窗口", AppStaticData.CurrentUserInfo.RealName), AppStaticData.NetWorkServer);
                 }
                 m_EventShakeTimer.Start();
                 InserChatMessage(string.Format("您对{0}发送了抖动窗口", model.RealName));
@@ -1063,7 +1063,7 @@ namespace Solredex.CC.ChatWindow
                         requestPackage.Message = DigitalHelper.P2PHelper.GetBinaryFormatData(sender);
                         using (MemoryStream s = new MemoryStream())
                         {
-                            requestPackage.Serialize(s, (uint)0);
+                            requestPackage.Serialize(s, 0);
                             SendInfoModel ssm = new SendInfoModel()
                             {
                                 ID = ID,
@@ -1317,7 +1317,7 @@ namespace Solredex.CC.ChatWindow
             requestPackage.Message = DigitalHelper.P2PHelper.GetBinaryFormatData(fileTransferModel);
             using (MemoryStream s = new MemoryStream())
             {
-                requestPackage.Serialize(s, (uint)0);
+                requestPackage.Serialize(s, 0);
                 SendInfoModel ssm = new SendInfoModel()
                 {
                     ID = ID,
@@ -1338,7 +1338,7 @@ namespace Solredex.CC.ChatWindow
             if (udpSendFile != null)
             {
                 fileTransferModel.RemotePoint.Address = ep.Address;
-                udpSendFile.RemoteEP = (IPEndPoint)fileTransferModel.RemotePoint;
+                udpSendFile.RemoteEP = fileTransferModel.RemotePoint;
                 var result = sendFileManagerList.FirstOrDefault(m => m.MD5 == fileTransferModel.ID);
                 if (result != null)
                 {
@@ -1397,7 +1397,7 @@ namespace Solredex.CC.ChatWindow
                 messageRequest.Message = messageRequest.Encode.GetBytes(mes);
                 using (MemoryStream s = new MemoryStream())
                 {
-                    messageRequest.Serialize(s, (uint)0);
+                    messageRequest.Serialize(s, 0);
                     ChatMessageModel cmm = new ChatMessageModel();
                     cmm.Account = messageRequest.ReceiveUserIdentity;
                     cmm.SendTime = messageRequest.SendDateTime;

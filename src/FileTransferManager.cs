@@ -160,7 +160,7 @@ namespace Solredex.CC.ChatWindow
 
 
                         //某个文件传输
-                        if (request.FragmentID == 67)
+                        if (request.FragmentID == (byte)FileOpType.send)
                         {
                             //接收端
 
@@ -190,7 +190,7 @@ namespace Solredex.CC.ChatWindow
                                             transferModel.FileByte = null;
 
                                             //发送确认
-                                            SendTransfer.SendiMRequestInfo((byte)68, fileTransferModel.RemotePoint, transferModel, TransferUdp);
+                                            SendTransfer.SendiMRequestInfo(68, fileTransferModel.RemotePoint, transferModel, TransferUdp);
                                             break;
                                         }
                                     }
@@ -211,7 +211,7 @@ namespace Solredex.CC.ChatWindow
                                         ResInfo isnCount = resService.Value.ConfirmResList.FirstOrDefault(m => m.isc == false);
                                         if (isnCount == null)
                                         {
-                                            SendTransfer.SendiMRequestInfo((byte)69, fileTransferModel.RemotePoint, new TransferModel { Id = transferModel.Id }, TransferUdp);
+                                            SendTransfer.SendiMRequestInfo(69, fileTransferModel.RemotePoint, new TransferModel { Id = transferModel.Id }, TransferUdp);
 
                                             chatWindow.CloseFileList(fileTransferModel.ID, "已接收完成", false);
                                         }
@@ -367,7 +367,7 @@ namespace Solredex.CC.ChatWindow
                 m_SendService.Add(new KeyValuePair<string, SendService>(fileTransferModel.ID, sendService));
 
                 //发送消息,先发送端口;
-                SendTransfer.SendiMRequestInfo((byte)57, accountInfoModel, fileTransferModel, TransferUdp);
+                SendTransfer.SendiMRequestInfo(57, accountInfoModel, fileTransferModel, TransferUdp);
 
             }
             catch (Exception ex)
@@ -396,7 +396,7 @@ namespace Solredex.CC.ChatWindow
             fileTransferModel.RemotePoint = lep;
 
             //发送消息,验证对端端口开启
-            SendTransfer.SendiMRequestInfo((byte)64, fileTransferModel, iPEndPoint, TransferUdp);
+            SendTransfer.SendiMRequestInfo(64, fileTransferModel, iPEndPoint, TransferUdp);
         }
 
         #endregion

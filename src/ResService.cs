@@ -72,7 +72,7 @@ namespace Solredex.CC.ChatWindow
 
                                 if (RequesSendList[i].SendCount == 0)
                                 {
-                                    SendTransfer.SendiMRequestInfo((byte)66, m_FileTransferModel.RemotePoint, RequesSendList[i].Transfer, TransferUdp);
+                                    SendTransfer.SendiMRequestInfo(66, m_FileTransferModel.RemotePoint, RequesSendList[i].Transfer, TransferUdp);
                                     RequesSendList[i].SendCount++;
                                 }
                                 else
@@ -82,7 +82,7 @@ namespace Solredex.CC.ChatWindow
                                     if (timeSpan.Seconds > 5)
                                     {
 
-                                        SendTransfer.SendiMRequestInfo((byte)66, m_FileTransferModel.RemotePoint, RequesSendList[i].Transfer, TransferUdp);
+                                        SendTransfer.SendiMRequestInfo(66, m_FileTransferModel.RemotePoint, RequesSendList[i].Transfer, TransferUdp);
                                         RequesSendList[i].SendDateTime = DateTime.Now;
                                     }
                                 }

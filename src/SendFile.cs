@@ -33,7 +33,7 @@ namespace Solredex.CC.ChatWindow
             imRequest.Message = imRequest.Encode.GetBytes(Message);
             using (MemoryStream stream = new MemoryStream())
             {
-                ((BasicFamily)imRequest).Serialize(stream, 0);
+                imRequest.Serialize(stream, 0);
                 udpService.Send(stream.ToArray(), accountInfoModel.IpAddress);
             }
         }
@@ -54,7 +54,7 @@ namespace Solredex.CC.ChatWindow
             imRequest.Message = P2PHelper.GetBinaryFormatData(fileTransferModel);
             using (MemoryStream stream = new MemoryStream())
             {
-                ((BasicFamily)imRequest).Serialize(stream, 0);
+                imRequest.Serialize(stream, 0);
                 udpService.Send(stream.ToArray(), accountInfoModel.IpAddress);
             }
         }
@@ -68,7 +68,7 @@ namespace Solredex.CC.ChatWindow
             imRequest.Message = P2PHelper.GetBinaryFormatData(fileTransferModel);
             using (MemoryStream stream = new MemoryStream())
             {
-                ((BasicFamily)imRequest).Serialize(stream, 0);
+                imRequest.Serialize(stream, 0);
                 udpService.Send(stream.ToArray(), iPEndPoint);
             }
         }
@@ -82,7 +82,7 @@ namespace Solredex.CC.ChatWindow
             imRequest.Message = P2PHelper.GetBinaryFormatData(fileTransferModel);
             using (MemoryStream stream = new MemoryStream())
             {
-                ((BasicFamily)imRequest).Serialize(stream, 0);
+                imRequest.Serialize(stream, 0);
                 udpService.Send(stream.ToArray(), fileTransferModel.RemotePoint);
             }
         }
@@ -96,7 +96,7 @@ namespace Solredex.CC.ChatWindow
             imRequest.Message = P2PHelper.GetBinaryFormatData(transferModel);
             using (MemoryStream stream = new MemoryStream())
             {
-                ((BasicFamily)imRequest).Serialize(stream, 0);
+                imRequest.Serialize(stream, 0);
                 udpService.Send(stream.ToArray(), remotePoint);
             }
         }
