@@ -171,8 +171,6 @@ namespace Solredex.CC.ChatWindow
 
                             if (fileTransferModel != null)
                             {
-                                ManualResetEvent allDone = new ManualResetEvent(false);
-
                                 var result = m_FileStreamList.FirstOrDefault(m => m.Key == fileTransferModel.ID);
                                 result.Value.Position = transferModel.FileNumber * file_SubcontractSize;
                                 result.Value.Write(transferModel.FileByte, 0, transferModel.FileByte.Length);
@@ -370,10 +368,8 @@ namespace Solredex.CC.ChatWindow
                 SendTransfer.SendiMRequestInfo(57, accountInfoModel, fileTransferModel, TransferUdp);
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string s = ex.Message;
-
             }
             return fileTransferModel;
         }

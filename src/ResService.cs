@@ -77,8 +77,7 @@ namespace Solredex.CC.ChatWindow
                                 }
                                 else
                                 {
-                                    TimeSpan timeSpan = new TimeSpan();
-                                    timeSpan = DateTime.Now - RequesSendList[i].SendDateTime;
+                                    TimeSpan timeSpan = DateTime.Now - RequesSendList[i].SendDateTime;
                                     if (timeSpan.Seconds > 5)
                                     {
 
