@@ -30,7 +30,7 @@ namespace Solredex.CC.ChatWindow
        /// </summary>
         public UdpService TransferUdp;
         //分包大小
-        public int file_SubcontractSize = 760;
+        public int file_PacketSize = 760;
         //文件传输列表
         public List<FileTransferModel> m_FileTransferList = new List<FileTransferModel>();
         //文件流列表
@@ -47,7 +47,7 @@ namespace Solredex.CC.ChatWindow
             chatWindow = chatToolWindow;
             TransferUdp = new UdpService(IPAddress.Any, 0);
             TransferUdp.NetworkEventHendler += netstate;
-            TransferUdp.ReceiveEventHendler += Reve;
+            TransferUdp.ReceiveEventHendler += Receive;
             TransferUdp.Start();
         }
 
@@ -64,7 +64,7 @@ namespace Solredex.CC.ChatWindow
         /// </summary>
         /// <param name="message"></param>
         /// <param name="ep"></param>
-        private void Reve(byte[] message, IPEndPoint ep)
+        private void Receive(byte[] message, IPEndPoint ep)
         {
             Thread.Sleep(1000);
             try
@@ -138,9 +138,9 @@ namespace Solredex.CC.ChatWindow
                             if (keyValuePair.Value != null)
                             {
 
-                                var resta = m_FileStreamList.FirstOrDefault(m => m.Key == transferModel.Id);
+                                var fileStream = m_FileStreamList.FirstOrDefault(m => m.Key == transferModel.Id);
 
-                                byte[] fileByte = GetTransferModel(resta.Value, transferModel.FileNumber);
+                                byte[] fileByte = GetFileByte(fileStream.Value, transferModel.FileNumber);
                                 if (fileByte != null)
                                 {
                                     transferModel.FileByte = fileByte;
@@ -172,7 +172,7 @@ namespace Solredex.CC.ChatWindow
                             if (fileTransferModel != null)
                             {
                                 var result = m_FileStreamList.FirstOrDefault(m => m.Key == fileTransferModel.ID);
-                                result.Value.Position = transferModel.FileNumber * file_SubcontractSize;
+                                result.Value.Position = transferModel.FileNumber * file_PacketSize;
                                 result.Value.Write(transferModel.FileByte, 0, transferModel.FileByte.Length);
 
                                 //从请求列表中移除
@@ -200,14 +200,14 @@ namespace Solredex.CC.ChatWindow
                                 lock (resService.Value.ConfirmResList)
                                 {
 
-                                    ResInfo confirmResInfo = resService.Value.ConfirmResList.FirstOrDefault(m => m.count == transferModel.FileNumber);
-                                    confirmResInfo.isc = true;//接受确认
+                                    ResInfo confirmResInfo = resService.Value.ConfirmResList.FirstOrDefault(m => m.FileNumber == transferModel.FileNumber);
+                                    confirmResInfo.IsConfirmed = true;//接受确认
 
                                     //接受文件结束
                                     if (resService.Value.ConfirmResList.Count == fileTransferModel.FileSumLengh)
                                     {
-                                        ResInfo isnCount = resService.Value.ConfirmResList.FirstOrDefault(m => m.isc == false);
-                                        if (isnCount == null)
+                                        ResInfo unconfirmed = resService.Value.ConfirmResList.FirstOrDefault(m => m.IsConfirmed == false);
+                                        if (unconfirmed == null)
                                         {
                                             SendTransfer.SendiMRequestInfo(69, fileTransferModel.RemotePoint, new TransferModel { Id = transferModel.Id }, TransferUdp);
 
@@ -303,9 +303,9 @@ namespace Solredex.CC.ChatWindow
         /// <summary>
         /// 文件传输
         /// </summary>
-        /// <param name="listFname"></param>
+        /// <param name="fileName"></param>
         /// <param name="accountInfoModel"></param>
-        public FileTransferModel CreateFileTransferManager(string listFname, AccountInfoModel accountInfoModel)
+        public FileTransferModel CreateFileTransferManager(string fileName, AccountInfoModel accountInfoModel)
         {
             FileTransferModel fileTransferModel = new FileTransferModel();
 
@@ -326,20 +326,20 @@ namespace Solredex.CC.ChatWindow
                 //构造对象
                 fileTransferModel.RemotePoint = lep;
 
-                FileInfo disRecMsgListInfo = new FileInfo(listFname);//文件
-                if (disRecMsgListInfo.Length == 0)
+                FileInfo fileInfo = new FileInfo(fileName);//文件
+                if (fileInfo.Length == 0)
                 {
                     return fileTransferModel;
                 }
-                FileStream fileStream = new FileStream(listFname, FileMode.Open, FileAccess.Read, FileShare.Read, file_SubcontractSize, true);
+                FileStream fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read, file_PacketSize, true);
 
-                long transferSum = fileStream.Length / file_SubcontractSize;//总分包数
+                long transferSum = fileStream.Length / file_PacketSize;//总分包数
 
                 if (transferSum == 0)
                 {
                     transferSum = 1;
                 }
-                else if (fileStream.Length % file_SubcontractSize != 0 && (fileStream.Length % file_SubcontractSize <= file_SubcontractSize))
+                else if (fileStream.Length % file_PacketSize != 0 && (fileStream.Length % file_PacketSize <= file_PacketSize))
                 {
                     transferSum++;
                 }
@@ -347,11 +347,11 @@ namespace Solredex.CC.ChatWindow
 
                 //文件初始化信息
                 fileTransferModel.ID = Guid.NewGuid().ToString();
-                fileTransferModel.FileName = disRecMsgListInfo.Name;
-                fileTransferModel.FileSuffix = disRecMsgListInfo.Extension;
-                fileTransferModel.FilePath = disRecMsgListInfo.FullName;
-                fileTransferModel.FileLength = disRecMsgListInfo.Length;
-                fileTransferModel.FileLengthString = FormatBytes(disRecMsgListInfo.Length, true);
+                fileTransferModel.FileName = fileInfo.Name;
+                fileTransferModel.FileSuffix = fileInfo.Extension;
+                fileTransferModel.FilePath = fileInfo.FullName;
+                fileTransferModel.FileLength = fileInfo.Length;
+                fileTransferModel.FileLengthString = FormatBytes(fileInfo.Length, true);
                 fileTransferModel.FileSumLengh = transferSum;
 
                 fileTransferModel.Identity = true;
@@ -401,24 +401,24 @@ namespace Solredex.CC.ChatWindow
         /// 在迁移文件流中取得相对应的包内容
         /// </summary>
         /// <param name="fs"></param>
-        /// <param name="numb"></param>
+        /// <param name="fileNumber"></param>
         /// <returns></returns>
-        private byte[] GetTransferModel(FileStream fs, long numb)
+        private byte[] GetFileByte(FileStream fs, long fileNumber)
         {
             byte[] data = null;
 
             try
             {
-                int fsLen = DigitalConvert.ToInt(numb * file_SubcontractSize, 0);
+                int position = DigitalConvert.ToInt(fileNumber * file_PacketSize, 0);
 
-                byte[] heByte = new byte[file_SubcontractSize];
+                byte[] buffer = new byte[file_PacketSize];
 
-                fs.Position = fsLen;
+                fs.Position = position;
 
-                fs.Read(heByte, 0, heByte.Length);
+                fs.Read(buffer, 0, buffer.Length);
 
-                data = new byte[DigitalConvert.ToInt(fs.Length - fsLen < file_SubcontractSize ? fs.Length - fsLen : file_SubcontractSize, 0)];
-                Buffer.BlockCopy(heByte, 0, data, 0, data.Length);
+                data = new byte[DigitalConvert.ToInt(fs.Length - position < file_PacketSize ? fs.Length - position : file_PacketSize, 0)];
+                Buffer.BlockCopy(buffer, 0, data, 0, data.Length);
             }
             catch (Exception)
             {

@@ -14,14 +14,14 @@ namespace Solredex.CC.ChatWindow
     /// </summary>
     public class ResService
     {
-        public void ResServicess(string key, long fileSumLengh)
+        public void InitRequestResList(string key, long fileSumLengh)
         {
 
             for (long i = 0; i < fileSumLengh; i++)
             {
                 RequestResList.Add(new ResInfo()
                 {
-                      count =i,isc=false
+                      FileNumber =i,IsConfirmed=false
                 });
             }
         }
@@ -101,12 +101,12 @@ namespace Solredex.CC.ChatWindow
                                 {
                                     foreach (ResInfo item in RequestResList)
                                     {
-                                        if (!item.isc)
+                                        if (!item.IsConfirmed)
                                         {
                                             TransferModel transferModel = new TransferModel
                                                                               {
                                                                                   Id = m_FileTransferModel.ID,
-                                                                                  FileNumber = item.count,
+                                                                                  FileNumber = item.FileNumber,
                                                                                   FileByte = null
                                                                               };
                                             RequesSendList[i] = new TransferInfo { SendDateTime = DateTime.Now, Transfer = transferModel };
@@ -188,8 +188,8 @@ namespace Solredex.CC.ChatWindow
         /// <summary>
         /// 文件序号
         /// </summary>
-        public long count { get; set; }
-        public bool isc
+        public long FileNumber { get; set; }
+        public bool IsConfirmed
         {
             get;
             set;

@@ -21,7 +21,7 @@ namespace Solredex.CC.ChatWindow.Tests
             SendService sendService = new SendService(model, transferUdp);
             sendService.TransList.Add(new TransferModel { Id = "md5", FileNumber = 0, FileByte = new byte[] { 1 } });
             ResService resService = new ResService(model, transferUdp);
-            resService.ResServicess("md5", 3);
+            resService.InitRequestResList("md5", 3);
 
             sendService.Start();
             resService.Start();
