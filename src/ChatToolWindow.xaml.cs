@@ -91,7 +91,7 @@ namespace Solredex.CC.ChatWindow
             }
         }
         #region DELEGATE
-        private delegate void DELEGATE_SHADOW();
+        private delegate void DELEGATE_SHAKE();
         #endregion
         /// <summary>
         /// 字体控件
@@ -109,7 +109,7 @@ namespace Solredex.CC.ChatWindow
         ///  窗口抖动定时器
         /// </summary>
         private System.Timers.Timer timer_Action;
-        private int ShadowCounter;
+        private int ShakeCounter;
 
         /// <summary>
         /// 基于事件的异步操作定时器
@@ -252,7 +252,7 @@ namespace Solredex.CC.ChatWindow
                 #endregion
 
                 #region 绑定取消接受事件
-                fci.bnt_Canceled.Click += new RoutedEventHandler(bnt2_Canceled_Click);
+                fci.bnt_Canceled.Click += new RoutedEventHandler(bnt_Refuse_Click);
                 fci.bnt_Canceled.Tag = e;
                 #endregion
 
@@ -266,7 +266,7 @@ namespace Solredex.CC.ChatWindow
         /// <summary>
         /// 保存文件事件
         /// </summary>
-        void bnt0_Save_Click(object sender, EventArgs e)
+        void fileTransfersItem_Save_Click(object sender, EventArgs e)
         {
             #region 绑定事件
             CSharpWin.FileTransfersItem fti = sender as CSharpWin.FileTransfersItem;
@@ -722,14 +722,14 @@ namespace Solredex.CC.ChatWindow
         void timer_Action_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
 
-            if (ShadowCounter <= 5)
+            if (ShakeCounter <= 5)
             {
-                Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new DELEGATE_SHADOW(WindowShadowAction));
-                ShadowCounter++;
+                Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new DELEGATE_SHAKE(WindowShakeAction));
+                ShakeCounter++;
             }
             else
             {
-                ShadowCounter = 0;
+                ShakeCounter = 0;
                 ((System.Timers.Timer)sender).Stop();
                 ((System.Timers.Timer)sender).Dispose();
             }
@@ -738,15 +738,15 @@ namespace Solredex.CC.ChatWindow
         /// <summary>
         /// 窗口抖动事件
         /// </summary>
-        private void WindowShadowAction()
+        private void WindowShakeAction()
         {
 
             int iIni_location_Left = DigitalHelper.DigitalConvert.ToInt(this.Left, 0);
             int iIni_location_Top = DigitalHelper.DigitalConvert.ToInt(this.Top, 0);
 
-            Random rIta = new Random();
-            this.Left = iIni_location_Left + rIta.Next(20);
-            this.Top = iIni_location_Top + rIta.Next(20);
+            Random random = new Random();
+            this.Left = iIni_location_Left + random.Next(20);
+            this.Top = iIni_location_Top + random.Next(20);
             this.Left = iIni_location_Left;
             this.Top = iIni_location_Top;
         }
@@ -956,7 +956,7 @@ namespace Solredex.CC.ChatWindow
             {
             }
         }
-        public void bnt2_Canceled_Click(object sender, System.EventArgs e)
+        public void bnt_Refuse_Click(object sender, System.EventArgs e)
         {
             Button fti = (Button)sender;
             CSharpWin.RequestSendFileEventArgs rs = fti.Tag as CSharpWin.RequestSendFileEventArgs;
@@ -967,7 +967,7 @@ namespace Solredex.CC.ChatWindow
 
         }
 
-        public void bnt5_Canceled_Click(object sender, System.EventArgs e)
+        public void bnt_CancelReceive_Click(object sender, System.EventArgs e)
         {
             Button fti = (Button)sender;
             CSharpWin.RequestSendFileEventArgs rs = fti.Tag as CSharpWin.RequestSendFileEventArgs;
@@ -987,7 +987,7 @@ namespace Solredex.CC.ChatWindow
         #endregion
 
         #region 拖拽文件
-        private void Window_DragOver(object sender, System.Windows.DragEventArgs e)
+        private void Window_PreviewDrop(object sender, System.Windows.DragEventArgs e)
         {
             try
             {
@@ -1146,8 +1146,8 @@ namespace Solredex.CC.ChatWindow
                                     i.bnt_Canceled.Content = "取消";
                                     i.bnt_Save.IsEnabled = false;
                                     i.bnt_Saveto.IsEnabled = false;
-                                    i.bnt_Canceled.Click -= new RoutedEventHandler(bnt2_Canceled_Click);
-                                    i.bnt_Canceled.Click += new RoutedEventHandler(bnt5_Canceled_Click);
+                                    i.bnt_Canceled.Click -= new RoutedEventHandler(bnt_Refuse_Click);
+                                    i.bnt_Canceled.Click += new RoutedEventHandler(bnt_CancelReceive_Click);
                                     break;
                                 }
 
@@ -1211,8 +1211,8 @@ namespace Solredex.CC.ChatWindow
                                             i.bnt_Canceled.Content = "取消";
                                             i.bnt_Save.IsEnabled = false;
                                             i.bnt_Saveto.IsEnabled = false;
-                                            i.bnt_Canceled.Click -= new RoutedEventHandler(bnt2_Canceled_Click);
-                                            i.bnt_Canceled.Click += new RoutedEventHandler(bnt5_Canceled_Click);
+                                            i.bnt_Canceled.Click -= new RoutedEventHandler(bnt_Refuse_Click);
+                                            i.bnt_Canceled.Click += new RoutedEventHandler(bnt_CancelReceive_Click);
                                             break;
                                         }
 
